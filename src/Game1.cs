@@ -146,8 +146,9 @@ namespace XNA4SaveStateMode
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
             // Translucent color
             Color c = Color.White;
-            // Alpha 70 of 255, about 27%, lets the model show through.
-            c.A = (byte)70;
+            // Alpha 70 of 255, about 27%, lets the model show through; AlphaBlend is premultiplied, so
+            // the color is scaled with it.
+            c *= 70 / 255f;
             spriteBatch.Draw(myTexture,
                 new Rectangle(0, 0, myTexture.Width * 2, myTexture.Height * 2), c);
             spriteBatch.End();

@@ -69,7 +69,13 @@ namespace XNA4SaveStateMode.Tests
             var pixels = new Color[800 * 480];
             Run(g => g.AfterDraw = () => { g.GraphicsDevice.GetBackBufferData(pixels); g.Exit(); });
             Assert.Equal(Color.CornflowerBlue, pixels[479 * 800 + 799]);
-            Assert.NotEqual(Color.CornflowerBlue, pixels[240 * 800 + 400]);
+            // The overlay is white at 70/255 over the background, and the lit grey model, redder than
+            // the blue background, shows through it.
+            var overlay = pixels[479 * 800];
+            Assert.InRange(overlay.R, 142, 144);
+            Assert.InRange(overlay.G, 177, 179);
+            Assert.InRange(overlay.B, 241, 243);
+            Assert.InRange(pixels[240 * 800 + 400].R, overlay.R + 20, 255);
         }
 
         [Fact]

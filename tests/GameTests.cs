@@ -21,7 +21,7 @@ namespace XNA4SaveStateMode.Tests
             protected override void Update(GameTime gameTime)
             {
                 base.Update(gameTime);
-                if (++Updates > 600 || !AfterUpdate())
+                if (++Updates > 600 || !AfterUpdate()) // 600: a broken job ends in 10 s, not never
                     Exit();
             }
 
@@ -42,7 +42,7 @@ namespace XNA4SaveStateMode.Tests
         static void Push(Keys key, bool down)
         {
             var e = new byte[56];
-            BitConverter.GetBytes(down ? 0x300 : 0x301).CopyTo(e, 0);
+            BitConverter.GetBytes(down ? 0x300 : 0x301).CopyTo(e, 0); // SDL_KEYDOWN or SDL_KEYUP; the keycode at 20
             BitConverter.GetBytes(key switch
             {
                 Keys.Right => 0x4000004F, Keys.Left => 0x40000050, Keys.Down => 0x40000051, Keys.Up => 0x40000052, _ => 27

@@ -95,7 +95,7 @@ namespace XNA4SaveStateMode
         /// </summary>
         struct SaveStateMode
         {
-            BlendState m_Blenstate;
+            BlendState m_BlendState;
             DepthStencilState m_DepthState;
             RasterizerState m_RasterState;
             SamplerState m_SamplerState;
@@ -104,7 +104,7 @@ namespace XNA4SaveStateMode
             public SaveStateMode(GraphicsDevice device)
             {
                 m_Device = device;
-                m_Blenstate = m_Device.BlendState;
+                m_BlendState = m_Device.BlendState;
                 m_DepthState = m_Device.DepthStencilState;
                 m_RasterState = m_Device.RasterizerState;
                 m_SamplerState = m_Device.SamplerStates[0];
@@ -114,7 +114,7 @@ namespace XNA4SaveStateMode
             {
                 // Restore must run after drawing the overlay, or the 3D pass next frame inherits
                 // the overlay's states.
-                m_Device.BlendState = m_Blenstate;
+                m_Device.BlendState = m_BlendState;
                 m_Device.DepthStencilState = m_DepthState;
                 m_Device.RasterizerState = m_RasterState;
                 m_Device.SamplerStates[0] = m_SamplerState;
